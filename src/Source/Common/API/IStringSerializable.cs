@@ -1,0 +1,8 @@
+namespace OutfitTool.API1;
+
+public interface IStringSerializable
+{
+    string ToString();
+
+    IStringSerializable FromString(string input);
+}

@@ -1,0 +1,11 @@
+namespace OutfitTool.API1.Logger;
+
+public enum LogLevel
+{
+    Debug,
+    Info,
+    Error,
+    Warning,
+    Critical,
+    Status,
+}
