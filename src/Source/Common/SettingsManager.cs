@@ -2,6 +2,8 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using OutfitTool.API1;
+using YamlDotNet.Core;
+using YamlDotNet.Core.Events;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
@@ -64,6 +66,7 @@ public class SettingsManager<T> where T : new()
 
         ISerializer serializer = new SerializerBuilder()
             .WithNamingConvention(CamelCaseNamingConvention.Instance)
+            .WithTypeConverter(new StringSerializableConverter())
             .Build();
         string yamlOutput = serializer.Serialize(container);
         WriteAtomically(yamlOutput);
@@ -319,6 +322,22 @@ public class SettingsManager<T> where T : new()
         {
             throw new InvalidCastException($"Unable to convert value '{value}' to type '{type.Name}'.", ex);
         }
+    }
+}
+
+// Writes an IStringSerializable value as the one string that ConvertTo reads back through FromString.
+internal sealed class StringSerializableConverter : IYamlTypeConverter
+{
+    public bool Accepts(Type type) => typeof(IStringSerializable).IsAssignableFrom(type);
+
+    public object ReadYaml(IParser parser, Type type, ObjectDeserializer rootDeserializer)
+    {
+        return (Activator.CreateInstance(type) as IStringSerializable)?.FromString(parser.Consume<Scalar>().Value);
+    }
+
+    public void WriteYaml(IEmitter emitter, object value, Type type, ObjectSerializer serializer)
+    {
+        serializer(value?.ToString());
     }
 }
 

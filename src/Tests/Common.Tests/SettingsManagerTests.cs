@@ -1,5 +1,14 @@
 namespace OutfitTool.API1.Tests;
 
+public class HotKey : IStringSerializable
+{
+    public string Keys = "";
+
+    public override string ToString() => Keys;
+
+    public IStringSerializable FromString(string input) => new HotKey { Keys = input };
+}
+
 public class RoundTripSettings
 {
     public string Name = "";
@@ -10,6 +19,7 @@ public class RoundTripSettings
     public List<int> Numbers = [];
     public Dictionary<string, int> Limits = [];
     public DateTime LastRun { get; set; }
+    public HotKey Hot;
 }
 
 public class OtherSettings
@@ -41,6 +51,7 @@ public class SettingsManagerTests : IDisposable
             Numbers = [1, 2, 3],
             Limits = new Dictionary<string, int> { ["max"] = 5, ["min"] = 1 },
             LastRun = new DateTime(2026, 12, 10, 8, 30, 15),
+            Hot = new HotKey { Keys = "Ctrl+Shift+O" },
         };
         new SettingsManager<RoundTripSettings>(_directory).SaveSettings(saved);
 
@@ -54,6 +65,7 @@ public class SettingsManagerTests : IDisposable
         Assert.Equal([1, 2, 3], loaded.Numbers);
         Assert.Equal(saved.Limits, loaded.Limits);
         Assert.Equal(saved.LastRun, loaded.LastRun);
+        Assert.Equal("Ctrl+Shift+O", loaded.Hot.Keys);
     }
 
     [Fact]
