@@ -60,7 +60,7 @@ public class SettingsManager<T> where T : new()
             return;
 
         using var fileLock = SettingsFileLock.Acquire();
-        SettingsContainer container = LoadContainerFromDisk() ?? new SettingsContainer();
+        SettingsContainer container = LoadContainerFromDisk(throwOnReadError: true) ?? new SettingsContainer();
         container.Groups ??= new Dictionary<string, object>();
         container.Groups[_groupName] = settings;
 
@@ -131,7 +131,7 @@ public class SettingsManager<T> where T : new()
         return settings;
     }
 
-    private SettingsContainer LoadContainerFromDisk()
+    private SettingsContainer LoadContainerFromDisk(bool throwOnReadError = false)
     {
         string[] sourcePaths = [_settingsFilePath, _backupFilePath];
         foreach (string sourcePath in sourcePaths)
@@ -158,7 +158,7 @@ public class SettingsManager<T> where T : new()
                     return container;
                 }
             }
-            catch
+            catch (Exception ex) when (!throwOnReadError || ex is not (IOException or UnauthorizedAccessException))
             {
                 // Try backup source below or return null to apply defaults.
             }
@@ -285,7 +285,7 @@ public class SettingsManager<T> where T : new()
             {
                 foreach (KeyValuePair<object, object> item in map)
                 {
-                    object convertedKey = Convert.ChangeType(item.Key, keyType, CultureInfo.InvariantCulture);
+                    object convertedKey = keyType.IsEnum ? Enum.Parse(keyType, item.Key.ToString()) : Convert.ChangeType(item.Key, keyType, CultureInfo.InvariantCulture);
                     object convertedValue = ConvertTo(item.Value, valueType);
                     dictionary.Add(convertedKey, convertedValue);
                 }
@@ -306,6 +306,11 @@ public class SettingsManager<T> where T : new()
 
         try
         {
+            if (type.IsEnum)
+            {
+                return Enum.Parse(type, serialized);
+            }
+
             return Type.GetTypeCode(type) switch
             {
                 TypeCode.Boolean => serialized == "1" || (bool.TryParse(serialized, out bool parsed) && parsed),

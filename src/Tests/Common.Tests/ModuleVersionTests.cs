@@ -38,5 +38,10 @@ public class ModuleVersionTests
         Assert.True(release.Equals(beta));
         Assert.Equal(release.GetHashCode(), beta.GetHashCode());
         Assert.True(release != ModuleVersion.FromString("1.3"));
+
+        ModuleVersion missing = null;
+        Assert.False(release == missing);
+        Assert.True(missing != release);
+        Assert.True(missing == null);
     }
 }

@@ -20,6 +20,8 @@ public class RoundTripSettings
     public Dictionary<string, int> Limits = [];
     public DateTime LastRun { get; set; }
     public HotKey Hot;
+    public DayOfWeek Day;
+    public Dictionary<DayOfWeek, int> Hours = [];
 }
 
 public class OtherSettings
@@ -52,6 +54,8 @@ public class SettingsManagerTests : IDisposable
             Limits = new Dictionary<string, int> { ["max"] = 5, ["min"] = 1 },
             LastRun = new DateTime(2026, 12, 10, 8, 30, 15),
             Hot = new HotKey { Keys = "Ctrl+Shift+O" },
+            Day = DayOfWeek.Friday,
+            Hours = new Dictionary<DayOfWeek, int> { [DayOfWeek.Monday] = 8 },
         };
         new SettingsManager<RoundTripSettings>(_directory).SaveSettings(saved);
 
@@ -66,6 +70,8 @@ public class SettingsManagerTests : IDisposable
         Assert.Equal(saved.Limits, loaded.Limits);
         Assert.Equal(saved.LastRun, loaded.LastRun);
         Assert.Equal("Ctrl+Shift+O", loaded.Hot.Keys);
+        Assert.Equal(DayOfWeek.Friday, loaded.Day);
+        Assert.Equal(saved.Hours, loaded.Hours);
     }
 
     [Fact]
@@ -124,6 +130,18 @@ public class SettingsManagerTests : IDisposable
         File.WriteAllText(SettingsPath, "groups: [unclosed");
 
         Assert.Equal("first", new SettingsManager<OtherSettings>(_directory).LoadSettings().Theme);
+    }
+
+    [Fact]
+    public void SaveFailsAndKeepsOtherGroupsWhenFileCannotBeRead()
+    {
+        new SettingsManager<OtherSettings>(_directory).SaveSettings(new OtherSettings { Theme = "dark" });
+        using (File.Open(SettingsPath, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.ThrowsAny<IOException>(() => new SettingsManager<RoundTripSettings>(_directory).SaveSettings(new RoundTripSettings()));
+        }
+
+        Assert.Equal("dark", new SettingsManager<OtherSettings>(_directory).LoadSettings().Theme);
     }
 
     [Fact]

@@ -76,10 +76,14 @@ public class ModuleVersion
             >= (b.MajorVersion * VERSION_MULTIPLIER + b.MinorVersion);
 
     public static bool operator ==(ModuleVersion a, ModuleVersion b) =>
-        (a.MajorVersion * VERSION_MULTIPLIER + a.MinorVersion)
+        a is null || b is null
+            ? ReferenceEquals(a, b)
+            : (a.MajorVersion * VERSION_MULTIPLIER + a.MinorVersion)
             == (b.MajorVersion * VERSION_MULTIPLIER + b.MinorVersion);
 
     public static bool operator !=(ModuleVersion a, ModuleVersion b) =>
-        (a.MajorVersion * VERSION_MULTIPLIER + a.MinorVersion)
+        a is null || b is null
+            ? !ReferenceEquals(a, b)
+            : (a.MajorVersion * VERSION_MULTIPLIER + a.MinorVersion)
             != (b.MajorVersion * VERSION_MULTIPLIER + b.MinorVersion);
 }
