@@ -48,9 +48,8 @@ public class SettingsManager<T> where T : new()
             return _instance;
 
         using var fileLock = SettingsFileLock.Acquire();
-        T loaded = LoadFromDisk();
-        _instance = loaded;
-        return loaded;
+        _instance = LoadFromDisk();
+        return _instance;
     }
 
     public void SaveSettings(T settings)
